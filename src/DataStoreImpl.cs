@@ -11,7 +11,6 @@ using System.Threading.Tasks;
 using Dapper;
 using Google.Hpe.Shared.V1;
 using Google.Hpe.Utils;
-using Google.Hpe.Utils.Timing;
 using Google.Play.Games.Logging;
 using Google.Play.Games.Service.BattlestarEnvironment.API;
 using Google.Protobuf;
