@@ -313,8 +313,10 @@ namespace Google.Play.Games.DataStore {
             }
             catch (Exception e) {
                 // Errors thrown inside the try are logged and rethrown and never lead to a wipe.
-                // Only the unknown-version path deletes the file.
+                // Only the unknown-version path deletes the file. The connection is disposed
+                // first, so a failed constructor does not keep the file open.
                 _log.Error($"Error opening/upgrading database: {e}.");
+                _dbConnection.Dispose();
                 throw;
             }
 
