@@ -782,7 +782,6 @@ namespace Google.Play.Games.DataStore {
         }
 
         // ............................................... CURRENT VERSION SCHEMA DEFINITION ............................................
-        // CreateV71Database
         private static void CreateV71Database(IDbTransaction trans) {
             CreateRuntimeSettingsTableV45(trans);
             CreateCredentialsTableV9(trans);
@@ -814,17 +813,14 @@ namespace Google.Play.Games.DataStore {
             CreateBackgroundTraceUploadStateTableV70(trans);
         }
 
-        // UpgradeFromV46ToV47
         private static void UpgradeFromV46ToV47(IDbTransaction trans) {
             CreateLastSessionTableV47(trans);
         }
 
-        // UpgradeFromV47ToV48
         private static void UpgradeFromV47ToV48(IDbTransaction trans) {
             CreateHypervisorModuleStateTableV48(trans, isUpgrade: true);
         }
 
-        // UpgradeFromV48ToV49
         private static void UpgradeFromV48ToV49(IDbTransaction trans) {
             // Drops the old table before adding the new one for this version. IF EXISTS keeps the
             // step from failing when the table is already gone.
@@ -832,37 +828,30 @@ namespace Google.Play.Games.DataStore {
             CreateGameplayCrashTableV49(trans);
         }
 
-        // UpgradeFromV49ToV50
         private static void UpgradeFromV49ToV50(IDbTransaction trans) {
             CreateSnapshotModuleStateTableV50(trans);
         }
 
-        // UpgradeFromV50ToV51
         private static void UpgradeFromV50ToV51(IDbTransaction trans) {
             CreatePersistedAccountsStateTableV51(trans);
         }
 
-        // UpgradeFromV51ToV52
         private static void UpgradeFromV51ToV52(IDbTransaction trans) {
             CreateInstallIntentAttributesTableV52(trans);
         }
 
-        // UpgradeFromV52ToV53
         private static void UpgradeFromV52ToV53(IDbTransaction trans) {
             CreatePersistedAndroidUsersStateTableV53(trans);
         }
 
-        // UpgradeFromV53ToV54
         private static void UpgradeFromV53ToV54(IDbTransaction trans) {
             CreatePersistedInstancesModuleStateTableV54(trans);
         }
 
-        // UpgradeFromV54ToV55
         private static void UpgradeFromV54ToV55(IDbTransaction trans) {
             DropPerformanceCharacteristicsTableV55(trans);
         }
 
-        // UpgradeFromV55ToV56
         private static void UpgradeFromV55ToV56(IDbTransaction trans) {
             // Removes a column from the existing table instead of recreating it, so the other
             // EmulatorState values are kept.
@@ -870,17 +859,14 @@ namespace Google.Play.Games.DataStore {
             DROP COLUMN UploadDeviceConfigToken", transaction: null);
         }
 
-        // UpgradeFromV56ToV57
         private static void UpgradeFromV56ToV57(IDbTransaction trans) {
             CreatePersistedApplicationPropertiesTableV57(trans);
         }
 
-        // UpgradeFromV57ToV58
         private static void UpgradeFromV57ToV58(IDbTransaction trans) {
             DropCrashReportWatcherTableV58(trans);
         }
 
-        // UpgradeFromV58ToV59
         private static void UpgradeFromV58ToV59(IDbTransaction trans) {
             // Android users and instances now live encrypted at rest. We overwrite the previously unencrypted
             // data with empty payloads on schema upgrade.
@@ -892,36 +878,29 @@ namespace Google.Play.Games.DataStore {
             });
         }
 
-        // UpgradeFromV59ToV60
         private static void UpgradeFromV59ToV60(IDbTransaction trans) {
         }
 
-        // UpgradeFromV60ToV61
         private static void UpgradeFromV60ToV61(IDbTransaction trans) {
             CreateMetricsAttributesTableV61(trans, isUpgrade: true);
         }
 
-        // UpgradeFromV63ToV64
         private static void UpgradeFromV63ToV64(IDbTransaction trans) {
             // Only removes a table. IF EXISTS lets files that never had it pass through.
             trans.Connection.Execute("DROP TABLE IF EXISTS MultiAccountState", transaction: trans);
         }
 
-        // UpgradeFromV64ToV65
         private static void UpgradeFromV64ToV65(IDbTransaction trans) {
             CreatePreRdnaNexusStateTableV65(trans);
         }
 
-        // UpgradeFromV65ToV66
         private static void UpgradeFromV65ToV66(IDbTransaction unusedTrans) {
         }
 
-        // UpgradeFromV66ToV67
         private static void UpgradeFromV66ToV67(IDbTransaction trans) {
             CreateKeystoreStateTableV67(trans);
         }
 
-        // UpgradeFromV67ToV68
         private static void UpgradeFromV67ToV68(IDbTransaction trans) {
             // The old tables are dropped and new ones created under different names ending in
             // "Table", so nothing carries over from the old names.
@@ -932,17 +911,14 @@ namespace Google.Play.Games.DataStore {
             CreateSystemPcGameModuleTableV68(trans);
         }
 
-        // UpgradeFromV68ToV69
         private static void UpgradeFromV68ToV69(IDbTransaction trans) {
             CreateDataWipeFixStateTableV69(trans);
         }
 
-        // UpgradeFromV69ToV70
         private static void UpgradeFromV69ToV70(IDbTransaction trans) {
             CreateBackgroundTraceUploadStateTableV70(trans);
         }
 
-        // UpgradeFromV70ToV71
         private static void UpgradeFromV70ToV71(IDbTransaction trans) {
             DropPersistentEnableGpuCheckProcessFlagTableV71(trans);
         }
